@@ -1,0 +1,5 @@
+namespace GalveBex.Models;
+
+public sealed record PrinterInfo(string Name, bool IsDefault, bool Online);
+
+public sealed record SerialPortInfo(string Path, string Description);
