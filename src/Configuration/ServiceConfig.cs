@@ -35,3 +35,14 @@ public sealed class PrinterRoles
     public string Regular { get; set; } = "";
     public string Greeting { get; set; } = "";
 }
+
+public sealed class ThermalConfig
+{
+    public double PaperWidthMm { get; set; } = 80;
+}
+
+public sealed class ScaleConfig
+{
+    public string ComPort { get; set; } = "";
+    public int BaudRate { get; set; } = 9600;
+}

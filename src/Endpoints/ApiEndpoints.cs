@@ -9,6 +9,9 @@ public static class ApiEndpoints
 {
     private static readonly DateTime StartedUtc = DateTime.UtcNow;
 
+    // Explicit, so that StartedUtc is taken when the endpoints are mapped, not at the first /status.
+    static ApiEndpoints() { }
+
     public static void MapHardwareEndpoints(this WebApplication app)
     {
         app.MapGet("/status", (IConfigProvider config) =>

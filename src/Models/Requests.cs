@@ -7,7 +7,7 @@ namespace GalveBex.Models;
 /// </summary>
 public sealed record PrintRequest
 {
-    /// <summary>"thermal80" | "thermal80-ticket" | "a4-waiver". Drives binding lookup and render size.</summary>
+    /// <summary>"terminal" | "regular" | "greeting". Drives binding lookup and render size.</summary>
     public string Role { get; init; } = "terminal";
 
     /// <summary>"png" | "html" | "text".</summary>

@@ -1,0 +1,6 @@
+namespace GalveBex.Configuration;
+
+public interface IConfigProvider
+{
+    ServiceConfig Current { get; }
+}
