@@ -14,7 +14,7 @@ public sealed class ServiceConfig
 
 public sealed class UpdateConfig
 {
-    public string ManifestUrl { get; set; } = "https://updates.pos-vendor.example/hardware-service/latest.json";
+    public string ManifestUrl { get; set; } = "https://updates.vendor-updates.example/hardware-service/latest.json";
 }
 
 public sealed class RolesEnabledConfig
