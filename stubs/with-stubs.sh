@@ -19,7 +19,7 @@ if [ ${#missing[@]} -gt 0 ]; then
 fi
 
 pids=()
-stop() { [ ${#pids[@]} -eq 0 ] || kill "${pids[@]}" 2>/dev/null || true; }
+stop() { [ ${#pids[@]} -eq 0 ] || kill "${pids[@]}" 2>/dev/null; wait || true; }
 trap stop EXIT
 
 # The printers: cupsd, and three queues each sending its jobs to a listener that
@@ -34,10 +34,11 @@ for queue in Receipt80 OfficeA4 Greeting; do
     mkdir -p "$STUBS_OUT/printers/$queue"
     socat -u TCP-LISTEN:$port,bind=127.0.0.1,reuseaddr,fork \
         SYSTEM:"f=$STUBS_OUT/printers/$queue/job-\$(date +%s%N); cat > \$f.part && mv \$f.part \$f" & pids+=($!)
-    lpadmin -p "$queue" -E -v "socket://127.0.0.1:$port" -m drv:///sample.drv/generic.ppd 2>/dev/null
+    lpadmin -p "$queue" -E -v "socket://127.0.0.1:$port" -m drv:///sample.drv/generic.ppd
     port=$((port + 1))
 done
 lpadmin -d Receipt80
+cancel -a -x 2>/dev/null || true  # jobs left over from an earlier run
 
 # The spooler's raw API, over CUPS.
 gcc -shared -fPIC -o "$STUBS_OUT/lib/libwinspool.Drv.so" "$stubs/winspool.c" -l:libcups.so.2
