@@ -90,7 +90,7 @@ public sealed class PrintService
 
         using (image)
         {
-            using var printed = request.Trim ? TrimBottom(image) : (Bitmap)image.Clone();
+            using var printed = request.Trim ? TrimBottom(image) : image;
             if (thermal)
                 page.PaperSize = new PaperSize("Roll", (int)Math.Round(printableWidth),
                     (int)Math.Ceiling(printableWidth * printed.Height / printed.Width));
