@@ -57,8 +57,10 @@ cat "${SSL_CERT_FILE:-/etc/ssl/certs/ca-certificates.crt}" "$STUBS_OUT/update.cr
 grep -q " $host\$" /etc/hosts || echo "127.0.0.1 $host" >> /etc/hosts
 head -c 1500000 /dev/urandom > "$STUBS_OUT/updates/hardware-service/galveBexSetup-1.1.0.exe"
 installer="https://$host/hardware-service/galveBexSetup-1.1.0.exe"
+sha=$(sha256sum "$STUBS_OUT/updates/hardware-service/galveBexSetup-1.1.0.exe" | cut -d' ' -f1)
 cat > "$STUBS_OUT/updates/hardware-service/latest.json" <<JSON
-{ "version": "1.1.0", "x64": "$installer", "x86": "$installer", "notes": "Stand-in release." }
+{ "version": "1.1.0", "x64": "$installer", "x86": "$installer", "x64Sha256": "$sha", "x86Sha256": "$sha",
+  "notes": "Stand-in release." }
 JSON
 cd "$STUBS_OUT/updates"
 openssl s_server -quiet -WWW -accept 443 -cert "$STUBS_OUT/update.crt" -key "$STUBS_OUT/update.key" & pids+=($!)

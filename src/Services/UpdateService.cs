@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Text.Json;
 using GalveBex.Configuration;
 using Microsoft.Extensions.Logging;
@@ -16,9 +17,11 @@ namespace GalveBex.Services;
 ///
 /// Manifest (served over HTTPS):
 ///   { "version": "1.2.0", "x64": "https://…/setup.exe",
-///     "x86": "https://…/setup.exe", "notes": "…" }
+///     "x86": "https://…/setup.exe", "x64Sha256": "…", "x86Sha256": "…",
+///     "notes": "…" }
 /// Both the manifest and the installer URLs are validated to vendor-updates.example so a
-/// tampered config can't redirect downloads elsewhere.
+/// tampered config can't redirect downloads elsewhere, and the installer
+/// runs only when its SHA-256 is the one the manifest publishes for it.
 /// </summary>
 public sealed class UpdateService
 {
@@ -48,27 +51,28 @@ public sealed class UpdateService
     {
         var url = _config.Current.Update.ManifestUrl?.Trim() ?? "";
         if (!IsTrusted(url))
-            return new UpdateStatus(CurrentVersion, null, false, null, null, "Update manifest URL is not configured / not trusted.");
+            return new UpdateStatus(CurrentVersion, null, false, null, null, null, "Update manifest URL is not configured / not trusted.");
 
         try
         {
             using var res = await Http.GetAsync(url, ct);
             res.EnsureSuccessStatusCode();
             var body = await res.Content.ReadAsStringAsync(ct);
-            var doc = JsonDocument.Parse(body);
+            using var doc = JsonDocument.Parse(body);
             var root = doc.RootElement;
 
             var latest = root.TryGetProperty("version", out var v) ? v.GetString() : null;
             var dl = root.TryGetProperty(Arch, out var d) ? d.GetString() : null;
+            var sha = root.TryGetProperty($"{Arch}Sha256", out var h) ? h.GetString() : null;
             var notes = root.TryGetProperty("notes", out var n) ? n.GetString() : null;
 
             var available = latest != null && IsNewer(latest, CurrentVersion) && dl != null && IsTrusted(dl);
-            return new UpdateStatus(CurrentVersion, latest, available, available ? dl : null, notes, null);
+            return new UpdateStatus(CurrentVersion, latest, available, available ? dl : null, available ? sha : null, notes, null);
         }
         catch (Exception ex)
         {
             _log.LogWarning(ex, "update check failed");
-            return new UpdateStatus(CurrentVersion, null, false, null, null, ex.Message);
+            return new UpdateStatus(CurrentVersion, null, false, null, null, null, ex.Message);
         }
     }
 
@@ -82,20 +86,22 @@ public sealed class UpdateService
         if (!status.updateAvailable || status.downloadUrl is null)
             return (false, status.error ?? "No update available.");
 
-        var tmp = Path.Combine(Path.GetTempPath(), $"galveBexSetup-{status.latestVersion}.exe");
+        var tmp = Path.Combine(Path.GetTempPath(), $"galveBexSetup-{Guid.NewGuid():N}.exe");
         try
         {
             _log.LogInformation("downloading update {Version} from {Url}", status.latestVersion, status.downloadUrl);
             using (var res = await Http.GetAsync(status.downloadUrl, ct))
             {
                 res.EnsureSuccessStatusCode();
-                await using var fs = File.Create(tmp);
+                await using var fs = new FileStream(tmp, FileMode.CreateNew);
                 await res.Content.CopyToAsync(fs, ct);
             }
 
             var size = new FileInfo(tmp).Length;
             if (size < 1_000_000)
                 return (false, "Downloaded installer looks invalid (too small).");
+            if (!string.Equals(Convert.ToHexString(SHA256.HashData(await File.ReadAllBytesAsync(tmp, ct))), status.sha256, StringComparison.OrdinalIgnoreCase))
+                return (false, "Downloaded installer does not match its published checksum.");
 
             // /VERYSILENT — installer shows nothing; it stops + restarts this
             // service as part of the upgrade.
@@ -142,6 +148,7 @@ public sealed class UpdateService
         string? latestVersion,
         bool updateAvailable,
         string? downloadUrl,
+        string? sha256,
         string? notes,
         string? error);
 }

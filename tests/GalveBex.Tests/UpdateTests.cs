@@ -12,6 +12,9 @@ public sealed class UpdateTests(WebApplicationFactory<Program> factory) : ApiTes
     private static JsonElement Manifest =>
         JsonDocument.Parse(File.ReadAllText(Path.Combine(Published, "latest.json"))).RootElement;
 
+    private static string Installer =>
+        Path.Combine(Published, Path.GetFileName(new Uri(Manifest.GetProperty("x64").GetString()!).LocalPath));
+
     private Task UseDefaultManifest() =>
         PutConfig($$"""{ "update": { "manifestUrl": "{{new ServiceConfig().Update.ManifestUrl}}" } }""");
 
@@ -49,7 +52,27 @@ public sealed class UpdateTests(WebApplicationFactory<Program> factory) : ApiTes
 
         Assert.True(result.GetProperty("scheduled").GetBoolean());
         var launched = File.ReadAllText(log).Trim();
-        var installer = Path.Combine(Published, Path.GetFileName(new Uri(Manifest.GetProperty("x64").GetString()!).LocalPath));
-        Assert.Equal(File.ReadAllBytes(installer), File.ReadAllBytes(launched));
+        Assert.Equal(File.ReadAllBytes(Installer), File.ReadAllBytes(launched));
+    }
+
+    [Fact]
+    public async Task Apply_InstallerNotMatchingItsChecksum_IsNotLaunched()
+    {
+        await UseDefaultManifest();
+        var log = Path.Combine(StubsOut, "launched.log");
+        File.Delete(log);
+        var published = File.ReadAllBytes(Installer);
+        File.WriteAllBytes(Installer, new byte[published.Length]);
+        try
+        {
+            var result = await Json(await Client.PostAsync("/update/apply", null));
+
+            Assert.False(result.GetProperty("scheduled").GetBoolean());
+            Assert.False(File.Exists(log));
+        }
+        finally
+        {
+            File.WriteAllBytes(Installer, published);
+        }
     }
 }
