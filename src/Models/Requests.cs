@@ -21,9 +21,9 @@ public sealed record PrintRequest
     public double SourceWidthCssPx { get; init; }
     public bool Trim { get; init; } = true;
     /// <summary>Paper size for plain (unbound) printer queues — "A4" | "Letter" | "Label". Ignored
-    /// when the role is bound to a specific printer/size (the binding decides then). (#69)</summary>
+    /// when the role is bound to a specific printer/size (the binding decides then).</summary>
     public string PageSize { get; init; } = "A4";
-    /// <summary>Portrait vs landscape for plain printer queues. (#69)</summary>
+    /// <summary>Portrait vs landscape for plain printer queues.</summary>
     public bool Landscape { get; init; } = false;
 }
 

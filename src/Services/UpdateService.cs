@@ -9,7 +9,7 @@ using Microsoft.Extensions.Logging;
 namespace GalveBex.Services;
 
 /// <summary>
-/// Self-update (#75). The service watches a small JSON manifest; when the
+/// Self-update. The service watches a small JSON manifest; when the
 /// published version is newer it downloads the installer for this
 /// architecture and launches it silently. The installer stops and restarts
 /// the running service, so the revamped code picks itself up — no manual
