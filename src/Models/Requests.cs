@@ -1,7 +1,7 @@
 namespace GalveBex.Models;
 
 /// <summary>
-/// Body of a /api/print request. Mirrors the old /api/receipt shape but is
+/// Body of a POST /print request. Mirrors the old /api/receipt shape but is
 /// format-aware: the caller either supplies a base64 PNG (if it rendered
 /// client-side) or an HTML/bodyHtml the service rasterises itself.
 /// </summary>
